@@ -21,6 +21,7 @@ namespace Update
 
         private static string SERVER_URL = "http://localhost/awase"; // テスト用　=>　実際にはconfig.xmlから取得したものが入る
         private static string UPDATE_INFO_FILE = @"update-info.xml";
+        private static string APPDATA_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\CYTELIX\\CYTELIX 合わせ名人５";
         private static string EXECUTE_MAIN = "CYTELIX 合わせ名人5.exe";
         private static string DOWNLOAD_CONFIGURATION = "Downloading Configuration...";
         private static string CONFIGURE_FILES = "Configuring Files...";
@@ -209,11 +210,18 @@ namespace Update
         }
 
         private void ConfigureFiles()
-        {}
+        {
+            // 追加ファイルの保存先フォルダを作成する
+            foreach (string new_file in LstAddFiles)
+            {
+                var filename = new_file.Replace('/', '\\');
+                Directory.CreateDirectory(Path.GetDirectoryName(ResolveLocalPath(APPDATA_PATH, filename)));
+            }
+        }
 
         private void DownloadFiles()
         {
-            var appdata_path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\CYTELIX\\CYTELIX 合わせ名人５";
+            var appdata_path = APPDATA_PATH;
             using (WebClient Client = new WebClient())
             {
                 // Step3-1.削除中...：
