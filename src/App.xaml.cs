@@ -19,6 +19,7 @@ namespace Update
                 if (e.Args.Length == 1)
                 {
                     CurrentVersion = Version.Parse(e.Args[0]);
+                    LastVersion = CurrentVersion;
                 }
             }
             catch

@@ -229,7 +229,8 @@ namespace Update
                 foreach (string new_file in LstDeleteFiles)
                 {
                     var filename = new_file.Replace('/', '\\');
-                    File.Delete(ResolveLocalPath(appdata_path, filename));
+                    if (File.Exists(ResolveLocalPath(appdata_path, filename)))
+                        File.Delete(ResolveLocalPath(appdata_path, filename));
                 }
 
                 // Step3-2.ダウンロード中...：
