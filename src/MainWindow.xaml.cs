@@ -229,8 +229,9 @@ namespace Update
                 foreach (string new_file in LstDeleteFiles)
                 {
                     var filename = new_file.Replace('/', '\\');
-                    if (File.Exists(ResolveLocalPath(appdata_path, filename)))
-                        File.Delete(ResolveLocalPath(appdata_path, filename));
+                    var local_path = ResolveLocalPath(appdata_path, filename);
+                    if (File.Exists(local_path))
+                        File.Delete(local_path);
                 }
 
                 // Step3-2.ダウンロード中...：
