@@ -221,7 +221,6 @@ namespace Update
 
         private void DownloadFiles()
         {
-            var appdata_path = APPDATA_PATH;
             using (WebClient Client = new WebClient())
             {
                 // Step3-1.削除中...：
@@ -229,7 +228,7 @@ namespace Update
                 foreach (string new_file in LstDeleteFiles)
                 {
                     var filename = new_file.Replace('/', '\\');
-                    var local_path = ResolveLocalPath(appdata_path, filename);
+                    var local_path = ResolveLocalPath(APPDATA_PATH, filename);
                     if (File.Exists(local_path))
                         File.Delete(local_path);
                 }
@@ -239,7 +238,7 @@ namespace Update
                 foreach (string new_file in LstAddFiles)
                 {
                     var filename = new_file.Replace('/', '\\');
-                    Client.DownloadFile(SERVER_URL+new_file, ResolveLocalPath(appdata_path, filename));
+                    Client.DownloadFile(SERVER_URL+new_file, ResolveLocalPath(APPDATA_PATH, filename));
                 }
 
                 // Step3-3.ダウンロード中...：
@@ -247,7 +246,7 @@ namespace Update
                 foreach (string new_file in LstChangeFiles)
                 {
                     var filename = new_file.Replace('/', '\\');
-                    Client.DownloadFile(SERVER_URL + new_file, ResolveLocalPath(appdata_path, filename));
+                    Client.DownloadFile(SERVER_URL + new_file, ResolveLocalPath(APPDATA_PATH, filename));
                 }
 
             }
