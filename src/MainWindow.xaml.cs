@@ -175,9 +175,9 @@ namespace Update
                     switch (_type)
                     {
                         case "delete":
-                            foreach (XmlNode files in history.ChildNodes.Item(i).ChildNodes)
+                            foreach (XmlNode file in history.ChildNodes.Item(i).ChildNodes)
                             {
-                                var _filepath = files.InnerText;
+                                var _filepath = file.InnerText;
                                 LstAddFiles.Remove(_filepath);
                                 LstChangeFiles.Remove(_filepath);
                                 if (!LstDeleteFiles.Contains(_filepath))
@@ -185,18 +185,18 @@ namespace Update
                             }
                             break;
                         case "add":
-                            foreach (XmlNode files in history.ChildNodes.Item(i).ChildNodes)
+                            foreach (XmlNode file in history.ChildNodes.Item(i).ChildNodes)
                             {
-                                var _filepath = files.InnerText;
+                                var _filepath = file.InnerText;
                                 LstDeleteFiles.Remove(_filepath);
                                 if (!LstAddFiles.Contains(_filepath))
                                     LstAddFiles.Add(_filepath);
                             }
                             break;
                         case "change":
-                            foreach (XmlNode files in history.ChildNodes.Item(i).ChildNodes)
+                            foreach (XmlNode file in history.ChildNodes.Item(i).ChildNodes)
                             {
-                                var _filepath = files.InnerText;
+                                var _filepath = file.InnerText;
                                 LstDeleteFiles.Remove(_filepath);
                                 if (!LstChangeFiles.Contains(_filepath))
                                     LstChangeFiles.Add(_filepath);
