@@ -225,9 +225,9 @@ namespace Update
             {
                 // Step3-1.削除中...：
 
-                foreach (string new_file in LstDeleteFiles)
+                foreach (string delete_file in LstDeleteFiles)
                 {
-                    var filename = new_file.Replace('/', '\\');
+                    var filename = delete_file.Replace('/', '\\');
                     var local_path = ResolveLocalPath(APPDATA_PATH, filename);
                     if (File.Exists(local_path))
                         File.Delete(local_path);
